@@ -1,4 +1,3 @@
-using System.Windows.Threading;
 
 
 namespace CANIO

@@ -156,10 +156,9 @@ namespace J1939
                             break;
                         case(3):
                             {
-                                // The byte is shifted by 8 rather than 3, so this decode does not
-                                // place manufacturer bits where Data() writes them (MFGCode >> 8);
-                                // round trips through these two paths are not symmetric.
-                                mu16_MfgCode |= (ushort)(u8 << 8);
+                                // Byte 3 is manufacturer code bits 3-10, the bits above the 3
+                                // taken from byte 2; Data() writes them back as MFGCode >> 3.
+                                mu16_MfgCode |= (ushort)(u8 << 3);
                             }
                             break;
                         case(4):
@@ -232,7 +231,7 @@ namespace J1939
                 (byte)((uint)(IdNumber & 0xFF)),
                 (byte)((uint)((IdNumber >> 8) & 0xFF)),
                 (byte)((((byte)(IdNumber >> 16) | MFGCode << 5)) & 0xFF),
-                (byte)(MFGCode >> 8),
+                (byte)(MFGCode >> 3),
                 (byte)(ECUInst | (FunctionInst << 3)),
                 Function,
                 VehicleSys,

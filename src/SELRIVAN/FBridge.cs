@@ -61,6 +61,8 @@ namespace SELRIVAN
                 // The high byte shifted into a short carries the sign. For example, 0x9C 0xFF is
                 // -100, which is -1.00 %.
                 short _s16_temp = 0;
+                // The minimum is kept until the maximum is known.
+                short _s16_min = 0;
 
                 // Iterate over the configured amount of bytes.
                 for (int _i_index = 0; _i_index < Count; _i_index++)
@@ -172,8 +174,10 @@ namespace SELRIVAN
                         case 17:
                             // Output min high.
                             _s16_temp |= (short) (_u8_datum << 8);
-                            // Checked against the current maximum, which has not been parsed yet
-                            // at this point.
+                            // Checked against the current maximum, which is still 0 here, so
+                            // only a minimum up to 0 is taken now; it is applied again once the
+                            // maximum is known.
+                            _s16_min = _s16_temp;
                             LimitMinPct = _s16_temp*0.01;
                             break;
 
@@ -186,6 +190,7 @@ namespace SELRIVAN
                             // Output max high.
                             _s16_temp |= (short) (_u8_datum << 8);
                             LimitMaxPct = _s16_temp*0.01;
+                            LimitMinPct = _s16_min*0.01;
                             break;
 
                         default:

@@ -144,7 +144,7 @@ namespace SELRIVAN
         {
             // The top two raw patterns are kept out of range, e.g. 16 bits gives 65534; the
             // all-ones pattern is what unfilled bytes decode to.
-            get{ return ((uint)(1<<mu8_bitSize) - 2); }
+            get{ return (uint)((1UL<<mu8_bitSize) - 2); }
         }
 
         public ReadOnlyCollection<byte> Data
