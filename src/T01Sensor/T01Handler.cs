@@ -37,8 +37,6 @@ namespace T01Sensor
         public T01Handler(byte ou8_src = 0)
         {
             Src = ou8_src;
-
-            mc_watchTemp.Restart();
         }
 
         #endregion Construction or Destruction
