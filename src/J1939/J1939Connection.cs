@@ -355,9 +355,9 @@ namespace J1939
                             if(!IsComplete)
                             {
                                 // Only the next in-sequence packet is accepted, and duplicates or
-                                // gaps are dropped silently. The expected number comes from
-                                // mu8_ctsPacketCount, which is never reset between bursts.
-                                if(oc_msg.Data[0] == mu8_ctsPacketCount + 1)
+                                // gaps are dropped silently. Packets are numbered 1..N across all
+                                // bursts; mu8_ctsPacketCount counts the current burst only.
+                                if(oc_msg.Data[0] == mu8_totalPacketCount + 1)
                                 {
                                     ++mu8_ctsPacketCount;
                                     ++mu8_totalPacketCount;
@@ -378,6 +378,7 @@ namespace J1939
                                     }
                                     else if(mu8_ctsPacketCount == mu8_ctsLimit)
                                     {
+                                        mu8_ctsPacketCount = 0;
                                         if (mu8_dest != J1939Msg.AddrBcast)
                                         {
                                             SendCtS();

@@ -106,35 +106,55 @@ namespace J1939Configurator.Tests
         }
 
         /// <summary>
-        /// A node sends a long message by the transport protocol: to us by RTS/CTS, or to all by
-        /// BAM. Returns what the program queued once the transfer ended.
+        /// A node sends a long message by the transport protocol: to us by RTS/CTS, announcing at
+        /// most ou8_burst packets per CTS and sending the packets each CTS asks for, or to all by
+        /// BAM. The CTS frames go to oc_cts when given. Returns what the program queued once the
+        /// transfer ended.
         /// </summary>
-        public List<J1939Msg> Transfer(byte ou8_node, ushort ou16_pgn, IList<byte> oc_data, bool oq_broadcast = false)
+        public List<J1939Msg> Transfer(byte ou8_node, ushort ou16_pgn, IList<byte> oc_data, bool oq_broadcast = false,
+            byte ou8_burst = 0xFF, List<J1939Msg> oc_cts = null)
         {
             byte u8_dest = oq_broadcast ? J1939Msg.AddrBcast : Us;
             byte u8_packets = (byte)((oc_data.Count + 6) / 7);
             Put(new J1939Msg(0xEC00, ou8_node, u8_dest, new byte[]
             {
-                (byte)(oq_broadcast ? 0x20 : 0x10), (byte)oc_data.Count, (byte)(oc_data.Count >> 8), u8_packets, 0xFF,
+                (byte)(oq_broadcast ? 0x20 : 0x10), (byte)oc_data.Count, (byte)(oc_data.Count >> 8), u8_packets, ou8_burst,
                 (byte)ou16_pgn, (byte)(ou16_pgn >> 8), 0
             }, 7));
             List<J1939Msg> c_result = Cycle();
-            if (!oq_broadcast)
+            J1939Msg c_reply;
+            int sn_ctsCount = 0;
+            for (c_reply = oq_broadcast ? null : TakeJ1939(); c_reply != null && c_reply.Data[0] == 0x11; c_reply = TakeJ1939())
             {
-                J1939Msg c_cts = TakeJ1939();
-                Assert.Equal(new byte[] { 0x11, u8_packets, 1 }, c_cts.Data.Take(3));
+                oc_cts?.Add(c_reply);
+                sn_ctsCount++;
+                PutPackets(ou8_node, u8_dest, oc_data, c_reply.Data[2] - 1, c_reply.Data[1]);
+                c_result.AddRange(Cycle());
             }
-            for (int i = 0; i < u8_packets; i++)
+            if (oq_broadcast)
             {
-                IEnumerable<byte> c_chunk = oc_data.Skip(i * 7).Take(7).Concat(Enumerable.Repeat((byte)0xFF, 7)).Take(7);
-                Put(new J1939Msg(0xEB00, ou8_node, u8_dest, new[] { (byte)(i + 1) }.Concat(c_chunk), 7));
+                PutPackets(ou8_node, u8_dest, oc_data, 0, u8_packets);
+                c_result.AddRange(Cycle());
             }
-            c_result.AddRange(Cycle());
-            if (!oq_broadcast)
+            else
             {
-                Assert.Equal(0x13, TakeJ1939().Data[0]);
+                Assert.Equal((u8_packets + ou8_burst - 1) / ou8_burst, sn_ctsCount);
+                Assert.NotNull(c_reply);
+                Assert.Equal(0x13, c_reply.Data[0]);
             }
             return c_result;
+        }
+
+        /// <summary>
+        /// DT frames of packets osn_first (0-based) onwards, osn_count of them.
+        /// </summary>
+        private static void PutPackets(byte ou8_node, byte ou8_dest, IList<byte> oc_data, int osn_first, int osn_count)
+        {
+            for (int i = osn_first; i < osn_first + osn_count; i++)
+            {
+                IEnumerable<byte> c_chunk = oc_data.Skip(i * 7).Take(7).Concat(Enumerable.Repeat((byte)0xFF, 7)).Take(7);
+                Put(new J1939Msg(0xEB00, ou8_node, ou8_dest, new[] { (byte)(i + 1) }.Concat(c_chunk), 7));
+            }
         }
 
         /// <summary>
