@@ -437,8 +437,9 @@ namespace J1939
                 mu8_maxPackets = (byte)((mu16_maxBytes + 6) / 7); // always round up on message count
                 mu8_ctsLimit = 255; // no burst limit until the recipient sets one
 
-                // This tests the source for broadcast, not the destination; a message from a valid
-                // source always takes the request-to-send path.
+                // The handler queues the message as the peer sees it (source and destination
+                // swapped, so replies match its connection key), so Src is the real destination:
+                // a message to broadcast takes the announce path, any other the request-to-send.
                 if (oc_msg.Src != J1939Msg.AddrBcast)
                 {
                     SendRts();

@@ -182,6 +182,8 @@ namespace J1939
 			}
 			else if ((mu8_us != 254) || (oc_jMsg.Dest == 255))
 			{
+				// Queued as the peer sees it (source and destination swapped), so the connection's
+				// key matches the peer's replies; J1939Tx swaps them back in every frame it sends.
 				mc_listTxConnectionMsgs.Add(new J1939Msg(oc_jMsg.Pgn, oc_jMsg.Dest, mu8_us, oc_jMsg.Data, oc_jMsg.Priority, oc_jMsg.Page));
 				return true;
 			}

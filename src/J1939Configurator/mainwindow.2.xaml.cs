@@ -452,10 +452,6 @@ namespace J1939Configurator
                     mc_T01.Config = null;
                     TabsEnabled(false);
                     mc_T01.Info = null;
-                    mc_SELRIVAN.Src = mc_T01.Src;
-                    mc_SELRIVAN.Config = null;
-                    mc_SELRIVAN.Info = null;
-                    mc_SELRIVAN.Temp = null;
                     // Changing device stops any running SELRIVAN operation before the new device is
                     // read.
                     if (mc_SELRIVAN.IsOperating)
@@ -463,6 +459,10 @@ namespace J1939Configurator
                         mc_SELRIVAN.Operate(mc_j1939Handler, false);
                         SELRIVAN_UpdateOperation(false);
                     }
+                    mc_SELRIVAN.Src = mc_T01.Src;
+                    mc_SELRIVAN.Config = null;
+                    mc_SELRIVAN.Info = null;
+                    mc_SELRIVAN.Temp = null;
                     ReadFromDevice();
                 }
                 else

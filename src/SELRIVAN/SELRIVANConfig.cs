@@ -364,7 +364,7 @@ namespace SELRIVAN
             get { return mu16_sensorSupplyMv/1000.0; }
             // 0 is accepted besides 2..12 V. Anything else keeps the old value. For example, 5 V
             // stores 5000.
-            set { mu16_sensorSupplyMv = ((value == 0) || ((value >= 2.0) && (value <= 12.0))) ? (ushort) (value*1000) : mu16_sensorSupplyMv; }
+            set { mu16_sensorSupplyMv = ((value == 0) || ((value >= 2.0) && (value <= 12.0))) ? (ushort) Math.Round(value*1000) : mu16_sensorSupplyMv; }
         }
 
         /// <summary>

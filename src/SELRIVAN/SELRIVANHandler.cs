@@ -983,7 +983,7 @@ namespace SELRIVAN
                 520320,
                 new MBCDM1TextEntry("PWM Mode FB2", new SortedDictionary<byte, string>()
                     {
-                        {  31, "The ESX-SELRIVAN cannot configure the PWM mode of half bridge output 2" }
+                        {  31, "The ESX-SELRIVAN cannot configure the PWM mode of full bridge output 2" }
                     })
             },
             {
