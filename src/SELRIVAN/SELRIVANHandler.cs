@@ -363,18 +363,18 @@ namespace SELRIVAN
             return q_configured;
         }
 
-        public bool SetOutput(J1939.J1939Handler oc_j1939, byte ou8_ouputIndex, bool oq_state)
+        public bool SetOutput(J1939.J1939Handler oc_j1939, byte ou8_outputIndex, bool oq_state)
         {
             bool q_set = false;
 
             // Only output indexes 0 to 2 are accepted, and only while operating. Anything else
             // returns false without touching the bus.
-            if ((ou8_ouputIndex < 3) && IsOperating)
+            if ((ou8_outputIndex < 3) && IsOperating)
             {
                 q_set = oc_j1939.SendMessage(new J1939.J1939Msg(PgnConfig, AddressNull, Src, new List<byte>()
                 {
                     OutputMultiplexer,
-                    ou8_ouputIndex,
+                    ou8_outputIndex,
                     (oq_state ? (byte)0x01 : (byte)0x00)
                 }));
             }
@@ -401,7 +401,7 @@ namespace SELRIVAN
                 // inside a byte.
                 byte u8_rate = (byte)Math.Round(of64_slew); 
                 
-                List<byte> ou8s_data = new List<byte>()
+                List<byte> c_data = new List<byte>()
                     {
                         HBridgeDutyMultiplexer,
                         ou8_bridgeIndex,
@@ -410,7 +410,7 @@ namespace SELRIVAN
                         u8_rate
                     };
 
-                q_set = oc_j1939.SendMessage(new J1939.J1939Msg(PgnConfig, AddressNull, Src, ou8s_data));
+                q_set = oc_j1939.SendMessage(new J1939.J1939Msg(PgnConfig, AddressNull, Src, c_data));
             }
 
             return q_set;
@@ -436,7 +436,7 @@ namespace SELRIVAN
                 // sent as 12.
                 byte u8_slew = (byte)Math.Round(of64_slew * 5);
 
-                List<byte> ou8s_data = new List<byte>()
+                List<byte> c_data = new List<byte>()
                     {
                         HBridgeCurrentMultiplexer,
                         ou8_bridgeIndex,
@@ -445,7 +445,7 @@ namespace SELRIVAN
                         u8_slew
                     };
 
-                q_set = oc_j1939.SendMessage(new J1939.J1939Msg(PgnConfig, AddressNull, Src, ou8s_data));
+                q_set = oc_j1939.SendMessage(new J1939.J1939Msg(PgnConfig, AddressNull, Src, c_data));
             }
 
             return q_set;
@@ -469,7 +469,7 @@ namespace SELRIVAN
                 short i16_duty = (short)Math.Round((of64_duty + 100.00) * 100); // Range 0 - 20000
                 byte u8_rate = (byte)Math.Round(of64_slew);
 
-                List<byte> ou8s_data = new List<byte>()
+                List<byte> c_data = new List<byte>()
                     {
                         FBridgeDutyMultiplexer,
                         ou8_bridgeIndex,
@@ -478,7 +478,7 @@ namespace SELRIVAN
                         u8_rate
                     };
 
-                q_set = oc_j1939.SendMessage(new J1939.J1939Msg(PgnConfig, AddressNull, Src, ou8s_data));
+                q_set = oc_j1939.SendMessage(new J1939.J1939Msg(PgnConfig, AddressNull, Src, c_data));
             }
 
             return q_set;
@@ -488,31 +488,31 @@ namespace SELRIVAN
         /// Signed current runs from -32.127 to +32.127 and slew from 0 to 50. Only bridges 0 and 1
         /// are accepted, and only while operating.
         /// </summary>
-        public bool SetFBCurrent(J1939.J1939Handler oc_j1939, byte u8_bridgeIndex, double f64_duty, double f64_slew)
+        public bool SetFBCurrent(J1939.J1939Handler oc_j1939, byte ou8_bridgeIndex, double of64_duty, double of64_slew)
         {
             bool q_set = false;
 
-            if ((u8_bridgeIndex < 2) && IsOperating
-             && (f64_duty >= -32.127) && (f64_duty <= 32.127)
-             && (f64_slew >= 0.00) && (f64_slew <= 50))
+            if ((ou8_bridgeIndex < 2) && IsOperating
+             && (of64_duty >= -32.127) && (of64_duty <= 32.127)
+             && (of64_slew >= 0.00) && (of64_slew <= 50))
             {
                 // The value is offset by 32.127 and scaled by 1000 into an unsigned range. For
                 // example, -1.5 becomes 30627 = 0x77A3, sent as 0xA3 and then 0x77. The top value,
                 // 64254, still fits in 16 bits.
-                ushort i16_duty = (ushort)Math.Round((f64_duty + 32.127) * 1000); // Range 0 - 64254
+                ushort u16_duty = (ushort)Math.Round((of64_duty + 32.127) * 1000); // Range 0 - 64254
                 // Slew uses the same 0.2 step as the half bridge, so 50 becomes 250.
-                byte u8_rate = (byte)Math.Round(f64_slew * 5);
+                byte u8_rate = (byte)Math.Round(of64_slew * 5);
 
-                List<byte> ou8s_data = new List<byte>()
+                List<byte> c_data = new List<byte>()
                     {
                         FBridgeCurrentMultiplexer,
-                        u8_bridgeIndex,
-                        (byte)((i16_duty & 0xFF)),
-                        (byte)((i16_duty >> 8) & 0xFF),
+                        ou8_bridgeIndex,
+                        (byte)((u16_duty & 0xFF)),
+                        (byte)((u16_duty >> 8) & 0xFF),
                         u8_rate
                     };
 
-                q_set = oc_j1939.SendMessage(new J1939.J1939Msg(PgnConfig, AddressNull, Src, ou8s_data));
+                q_set = oc_j1939.SendMessage(new J1939.J1939Msg(PgnConfig, AddressNull, Src, c_data));
             }
 
             return q_set;
@@ -652,17 +652,17 @@ namespace SELRIVAN
         /// </summary>
         static public bool IsSELRIVANConfig(J1939.J1939Msg oc_jMsg)
         {
-            return (oc_jMsg.Pgn == PgnConfig) && (oc_jMsg.Data.Count == 172) && (oc_jMsg.Data[0] == 0x60);
+            return (oc_jMsg.Pgn == PgnConfig) && (oc_jMsg.Data.Count == SELRIVANConfig.Count) && (oc_jMsg.Data[0] == SELRIVANConfig.Multiplexer);
         }
 
         static public bool IsSELRIVANInfo(J1939.J1939Msg oc_jMsg)
         {
-            return (oc_jMsg.Pgn == PgnInfo) && (oc_jMsg.Data.Count == 8);
+            return (oc_jMsg.Pgn == PgnInfo) && (oc_jMsg.Data.Count == SELRIVANInfo.Count);
         }
 
         static public bool IsSELRIVANTemp(J1939.J1939Msg oc_jMsg)
         {
-            return (oc_jMsg.Pgn == PgnTemp) && (oc_jMsg.Data.Count == 8);
+            return (oc_jMsg.Pgn == PgnTemp) && (oc_jMsg.Data.Count == SELRIVANTemp.Count);
         }
 
         static public bool IsMBCDM1(J1939.J1939Msg oc_jMsg)
@@ -1234,7 +1234,7 @@ namespace SELRIVAN
         /// </summary>
         static public string MBCDM1Text(J1939.J1939DM1 oc_dm1)
         {
-            string os_text = "null";
+            string c_text = "null";
 
             if (oc_dm1 != null)
             {
@@ -1242,26 +1242,26 @@ namespace SELRIVAN
                 // an unlisted FMI still shows its component name.
                 if(mc_SELRIVANDm1Names.ContainsKey(oc_dm1.SPN))
                 {
-                    MBCDM1TextEntry oc_entry = mc_SELRIVANDm1Names[oc_dm1.SPN];
+                    MBCDM1TextEntry c_entry = mc_SELRIVANDm1Names[oc_dm1.SPN];
 
-                    os_text = oc_entry.Component;
+                    c_text = c_entry.Component;
 
-                    if(oc_entry.FmiDictionary.ContainsKey(oc_dm1.FMI))
+                    if(c_entry.FmiDictionary.ContainsKey(oc_dm1.FMI))
                     {
-                        os_text += ", " + oc_entry.FmiDictionary[oc_dm1.FMI];
+                        c_text += ", " + c_entry.FmiDictionary[oc_dm1.FMI];
                     }
                     else
                     {
-                        os_text += ", FMI:" + oc_dm1.FMI.ToString();
+                        c_text += ", FMI:" + oc_dm1.FMI.ToString();
                     }
                 }
                 else
                 {
-                    os_text = "SPN:" + oc_dm1.SPN.ToString() + ", FMI:" + oc_dm1.FMI.ToString();
+                    c_text = "SPN:" + oc_dm1.SPN.ToString() + ", FMI:" + oc_dm1.FMI.ToString();
                 }
             }
 
-            return os_text;
+            return c_text;
         }
         #endregion DM1 Resolution
 
