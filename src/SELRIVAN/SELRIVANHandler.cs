@@ -810,31 +810,6 @@ namespace SELRIVAN
 
         #region DM1 Resolution
 
-        /// <summary>
-        /// Holds the display text for one SPN together with its known FMI texts. The lookup is
-        /// keyed by FMI number.
-        /// </summary>
-        struct MBCDM1TextEntry
-        {
-            public MBCDM1TextEntry(string os_componentText, SortedDictionary<byte, string> osdu8s_failureCodes)
-            {
-                Component = os_componentText;
-                FmiDictionary = osdu8s_failureCodes;
-            }
-
-            public string Component
-            {
-                get;
-                private set;
-            }
-
-            public SortedDictionary<byte, string> FmiDictionary
-            {
-                get;
-                private set;
-            }
-        }
-
         // Source:
         // 5.2.16 Table 16 shows the description of the SPNs and FMIs in detail
         static SortedDictionary<uint, MBCDM1TextEntry> mc_SELRIVANDm1Names = new SortedDictionary<uint, MBCDM1TextEntry>()
