@@ -13,14 +13,14 @@ namespace SELRIVAN
     /// </summary>
     public class FBridge
     {
-        #region PUBLIC FILEDS
+        #region PUBLIC FIELDS
 
         /// <summary>
         ///     Expected number of bytes in the initialization array
         /// </summary>
         public const int Count = 20;
 
-        #endregion PUBLIC FILEDS
+        #endregion PUBLIC FIELDS
 
         #region PRIVATE FIELDS
 
@@ -266,7 +266,7 @@ namespace SELRIVAN
         #region PUBLIC PROPERTIES
 
         /// <summary>
-        ///     Frequnecy (Hz) (0 .. 20 000). Disables SetPoint if 0, enables otherwise.
+        ///     Frequency (Hz) (0 .. 20 000). Disables SetPoint if 0, enables otherwise.
         /// </summary>
         public ushort Frequency
         {

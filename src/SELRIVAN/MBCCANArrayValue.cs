@@ -154,7 +154,7 @@ namespace SELRIVAN
                 // Encoded once and cached; later changes to mc_values are not seen.
                 if(mc_rodata == null)
                 {
-                    List<byte> co_data = new List<byte>();
+                    List<byte> c_data = new List<byte>();
                     ulong u64_valuemask = ((UInt64)1 << this.mu8_bitSize) - 1;
                     ulong u64_skipmask = ((UInt64)1 << this.mu8_bitSpace) - 1;
 
@@ -163,7 +163,7 @@ namespace SELRIVAN
 
                     // A data size of -1 means no byte limit; otherwise output stops at that many
                     // bytes.
-                    for (int i = 0; i < this.mc_values.Count && (ms16_dataSize == -1 || co_data.Count < ms16_dataSize); i++)
+                    for (int i = 0; i < this.mc_values.Count && (ms16_dataSize == -1 || c_data.Count < ms16_dataSize); i++)
                     {
                         if(bufferSize < 8)
                         {
@@ -175,9 +175,9 @@ namespace SELRIVAN
                             bufferSize = (ushort)(bufferSize + mu8_bitSpace);
                         }
 
-                        while(bufferSize >= 8 && (ms16_dataSize == -1 || co_data.Count < ms16_dataSize))
+                        while(bufferSize >= 8 && (ms16_dataSize == -1 || c_data.Count < ms16_dataSize))
                         {
-                            co_data.Add((byte)(buffer & 0xFF));
+                            c_data.Add((byte)(buffer & 0xFF));
                             buffer >>= 8;
                             bufferSize -= 8;
                         }
@@ -186,17 +186,17 @@ namespace SELRIVAN
                     // Leftover bits go out with the unused high bits of the last byte set to one.
                     if(bufferSize > 0)
                     {
-                        if (ms16_dataSize == -1 || co_data.Count < ms16_dataSize)
+                        if (ms16_dataSize == -1 || c_data.Count < ms16_dataSize)
                         {
-                            co_data.Add((byte)(buffer | (uint)((0xFF) << bufferSize)));
+                            c_data.Add((byte)(buffer | (uint)((0xFF) << bufferSize)));
                         }
                     }
 
                     // Pads short output with 0xFF up to the data size, e.g. two 16-bit values with
                     // size 8 give 4 data bytes then 4 of 0xFF.
-                    if (co_data.Count < ms16_dataSize) co_data.AddRange(Enumerable.Repeat((byte)0xFF, ms16_dataSize - co_data.Count));
+                    if (c_data.Count < ms16_dataSize) c_data.AddRange(Enumerable.Repeat((byte)0xFF, ms16_dataSize - c_data.Count));
 
-                    mc_rodata = new ReadOnlyCollection<byte>(co_data);
+                    mc_rodata = new ReadOnlyCollection<byte>(c_data);
                 }
                 return mc_rodata;
             }

@@ -38,10 +38,10 @@ namespace SELRIVAN
             {
                 if(mc_rodata == null)
                 {
-                    List<byte> co_data = base.Data.ToList();
+                    List<byte> c_data = base.Data.ToList();
                     // Count byte followed by the base encoding; a count above 255 wraps.
-                    co_data.Insert(0, (byte)mc_values.Count);
-                    mc_rodata = new ReadOnlyCollection<byte>(co_data);
+                    c_data.Insert(0, (byte)mc_values.Count);
+                    mc_rodata = new ReadOnlyCollection<byte>(c_data);
                 }
                 return mc_rodata;
             }

@@ -35,14 +35,14 @@ namespace SELRIVAN
 
         #endregion Public Enums
 
-        #region PUBLIC FILEDS
+        #region PUBLIC FIELDS
 
         /// <summary>
         ///     Expected number of bytes in the initialization array
         /// </summary>
         public const int Count = 10;
 
-        #endregion PUBLIC FILEDS
+        #endregion PUBLIC FIELDS
 
         #region PRIVATE FIELDS
 
@@ -225,18 +225,18 @@ namespace SELRIVAN
                         }
                         else
                         {
-                            var _s64_temp = DebounceTimeS;
+                            var _f64_temp = DebounceTimeS;
                             mu8_type = (byte) value;
-                            DebounceTimeS = _s64_temp;
+                            DebounceTimeS = _f64_temp;
                         }
                     }
                     else if (mu8_type == (byte) MFITypes.MFITypeCounter)
                     {
                         // Leaving counter mode: the read is done in µs, then rewritten in ms. At
                         // most 0.06 s, which stays within 0.255.
-                        var _s64_temp = DebounceTimeS;
+                        var _f64_temp = DebounceTimeS;
                         mu8_type = (byte) value;
-                        DebounceTimeS = _s64_temp;
+                        DebounceTimeS = _f64_temp;
                     }
                     else
                     {

@@ -36,7 +36,7 @@ namespace SELRIVAN
                 {
                     // Stored in millionths; the cast to UInt16 keeps only the low 16 bits, so
                     // values from 0.065536 up wrap.
-                    mc_values.Add((uint)((UInt16)Math.Round(d_x * 1e6)));
+                    mc_values.Add((UInt16)Math.Round(d_x * 1e6));
 
                     // Stops at the array max; extra inputs are ignored.
                     if(ArrayMax == mc_values.Count) break;
@@ -72,7 +72,7 @@ namespace SELRIVAN
                 foreach(double d_x in oc_data)
                 {
                     // Stored in thousandths, e.g. 12.5 becomes 12500.
-                    mc_values.Add((uint)((UInt16)Math.Round(d_x * 1e3)));
+                    mc_values.Add((UInt16)Math.Round(d_x * 1e3));
 
                     if(ArrayMax == mc_values.Count) break;
                 }
@@ -126,7 +126,7 @@ namespace SELRIVAN
         {
             // mc_values are all uint16's in size.
         }
-        public SELRIVANBridgeCurrent(IEnumerable<double> oc_data, TimeSpan oc_timeout = default(TimeSpan), UInt16 ou16_arraySize = 0) : base((byte)16, (byte)0, null, oc_timeout, ou16_arraySize, 8)
+        public SELRIVANBridgeCurrent(IEnumerable<double> oc_data, TimeSpan oc_timeout = default(TimeSpan), UInt16 ou16_arraySize = 0) : base(16, 0, null, oc_timeout, ou16_arraySize, 8)
         {
             if(oc_data != null)
             {
@@ -134,7 +134,7 @@ namespace SELRIVAN
                 {
                     // Offset by 32.127 so negative currents fit unsigned, e.g. -1.0 becomes 31127
                     // and 0.0 becomes 32127.
-                    mc_values.Add((uint)((UInt16)Math.Round((d_x + 32.127)*1e3)));
+                    mc_values.Add((UInt16)Math.Round((d_x + 32.127)*1e3));
 
                     if(ArrayMax == mc_values.Count) break;
                 }
@@ -182,7 +182,7 @@ namespace SELRIVAN
                 {
                     // Offset by 100 and stored in hundredths, e.g. -50.0 becomes 5000 and 100.0
                     // becomes 20000.
-                    mc_values.Add((uint)((UInt16)Math.Round((d_x + (100.0))*1e2)));
+                    mc_values.Add((UInt16)Math.Round((d_x + 100.0)*1e2));
 
                     if(ArrayMax == mc_values.Count) break;
                 }
@@ -251,7 +251,7 @@ namespace SELRIVAN
             {
                 foreach(double d_x in oc_data)
                 {
-                    mc_values.Add((uint)((UInt16)Math.Round(d_x * 1e3)));
+                    mc_values.Add((UInt16)Math.Round(d_x * 1e3));
 
                     if(ArrayMax == mc_values.Count) break;
                 }
@@ -284,7 +284,7 @@ namespace SELRIVAN
                 foreach(double d_x in oc_data)
                 {
                     // Stored in steps of 0.05, e.g. 13.8 becomes 276.
-                    mc_values.Add((uint)((UInt16)Math.Round(d_x * 20)));
+                    mc_values.Add((UInt16)Math.Round(d_x * 20));
 
                     if(ArrayMax == mc_values.Count) break;
                 }

@@ -14,14 +14,14 @@ namespace SELRIVAN
     /// </summary>
     public class SELRIVANInfo
     {
-        #region PUBLIC FILEDS
+        #region PUBLIC FIELDS
 
         /// <summary>
         ///     Expected number of bytes in the initialization array
         /// </summary>
         public const int Count = 8;
 
-        #endregion PUBLIC FILEDS
+        #endregion PUBLIC FIELDS
 
         #region PRIVATE FIELDS
 

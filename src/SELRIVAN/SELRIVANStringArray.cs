@@ -16,22 +16,22 @@ namespace SELRIVAN
         {
             if(oc_msg != null)
             {
-                string co_str = "";
-                // Each call returns the position to continue from and sets co_str to the next
+                string c_str = "";
+                // Each call returns the position to continue from and sets c_str to the next
                 // field; 0 ends the loop.
                 uint dw_grabber = 0;
-                while (0 != ( dw_grabber = oc_msg.ASCIIGrabber(dw_grabber, ref co_str))) mc_values.Add(co_str);
+                while (0 != ( dw_grabber = oc_msg.ASCIIGrabber(dw_grabber, ref c_str))) mc_values.Add(c_str);
 
                 // The last field, read on the call that returns 0, is kept unless empty.
-                if (co_str != "") mc_values.Add(co_str);
+                if (c_str != "") mc_values.Add(c_str);
             }
         }
-        public SELRIVANStringArray(IEnumerable<byte> oc_data) : this(new J1939.J1939Msg((UInt16)0xEF00, (byte)0xFE, (byte)0xFE, oc_data, (byte)6, (byte)0))
+        public SELRIVANStringArray(IEnumerable<byte> oc_data) : this(new J1939.J1939Msg(0xEF00, J1939.J1939Msg.AddrNull, J1939.J1939Msg.AddrNull, oc_data, J1939.J1939Msg.PriDefault, J1939.J1939Msg.PageDefault))
         {
         }
         public SELRIVANStringArray(IEnumerable<string> oc_data)
         {
-            foreach(string co_x in oc_data) mc_values.Add(co_x);
+            foreach(string c_x in oc_data) mc_values.Add(c_x);
         }
         /// <summary>
         /// Shares the list and cached collections with the source instead of copying them.
@@ -49,19 +49,19 @@ namespace SELRIVAN
             {
                 if(mc_rodata == null)
                 {
-                    List<byte> co_data = new List<byte>();
-                    foreach(string co_str in mc_values)
+                    List<byte> c_data = new List<byte>();
+                    foreach(string c_str in mc_values)
                     {
-                        for(int j = 0; j < co_str.Length; j++)
+                        for(int j = 0; j < c_str.Length; j++)
                         {
-                            char c = co_str[j];
+                            char c = c_str[j];
                             // Keeps only the low byte of each char, so text outside that range is
                             // not kept.
-                            co_data.Add((byte)c);
+                            c_data.Add((byte)c);
                         }
-                        co_data.Add((byte)'*');
+                        c_data.Add((byte)'*');
                     }
-                    mc_rodata = new ReadOnlyCollection<byte>(co_data);
+                    mc_rodata = new ReadOnlyCollection<byte>(c_data);
                 }
                 return mc_rodata;
             }

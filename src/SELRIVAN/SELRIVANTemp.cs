@@ -14,14 +14,14 @@ namespace SELRIVAN
     /// </summary>
     public class SELRIVANTemp
     {
-        #region PUBLIC FILEDS
+        #region PUBLIC FIELDS
 
         /// <summary>
         ///     Expected number of bytes in the initialization array
         /// </summary>
         public const int Count = 8;
 
-        #endregion PUBLIC FILEDS
+        #endregion PUBLIC FIELDS
 
         #region PRIVATE CONSTANTS
 
@@ -37,8 +37,8 @@ namespace SELRIVAN
         /// <summary>
         /// Raw bytes offset by 40 °C. They are converted only when read.
         /// </summary>
-        private byte u8_cpuTemp;
-        private byte u8_boardTemp;
+        private byte mu8_cpuTemp;
+        private byte mu8_boardTemp;
 
         private ReadOnlyCollection<byte> mc_rodata;
 
@@ -72,12 +72,12 @@ namespace SELRIVAN
                         // ignored.
                         case 0:
                             // CPU Temp.
-                            u8_cpuTemp = _u8_datum;
+                            mu8_cpuTemp = _u8_datum;
                             break;
 
                         case 1:
                             // Board temp.
-                            u8_boardTemp = _u8_datum;
+                            mu8_boardTemp = _u8_datum;
                             break;
 
                         default:
@@ -96,8 +96,8 @@ namespace SELRIVAN
         public SELRIVANTemp(SELRIVANTemp oc_copy)
         {
             // Copies the raw bytes, so the offset is applied the same way on both instances.
-            u8_cpuTemp = oc_copy.u8_cpuTemp;
-            u8_boardTemp = oc_copy.u8_boardTemp;
+            mu8_cpuTemp = oc_copy.mu8_cpuTemp;
+            mu8_boardTemp = oc_copy.mu8_boardTemp;
         } // SELRIVANTemp(SELRIVANTemp)
 
         #endregion CTOR
@@ -111,7 +111,7 @@ namespace SELRIVAN
         {
             // Raw 0 is -40 °C and raw 255 is 215 °C. Computing in int keeps this within short
             // range.
-            get { return (short) (u8_cpuTemp + TempOffset); }
+            get { return (short) (mu8_cpuTemp + TempOffset); }
         }
 
         /// <summary>
@@ -119,7 +119,7 @@ namespace SELRIVAN
         /// </summary>
         public short BoardC
         {
-            get { return (short) (u8_boardTemp + TempOffset); }
+            get { return (short) (mu8_boardTemp + TempOffset); }
         }
 
         /// <summary>
@@ -129,7 +129,7 @@ namespace SELRIVAN
         {
             // Holds only the two raw temperature bytes, CPU first. It is cached because the fields
             // never change.
-            get { return mc_rodata ?? (mc_rodata = new ReadOnlyCollection<byte>(new List<byte>(Count) {u8_cpuTemp, u8_boardTemp})); }
+            get { return mc_rodata ?? (mc_rodata = new ReadOnlyCollection<byte>(new List<byte>(Count) {mu8_cpuTemp, mu8_boardTemp})); }
         }
 
         #endregion PUBLIC PROPERTIES
