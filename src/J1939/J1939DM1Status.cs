@@ -56,7 +56,7 @@ namespace J1939
         {
             if(oc_data != null)
             {
-                for(int i = 0; i < 4; i++)
+                for(int i = 0; i < Count; i++)
                 {
                     byte u8 = (i < oc_data.Count() ? oc_data.ElementAt(i) : (byte)0x0);
 
@@ -94,11 +94,11 @@ namespace J1939
             }
         }
 
-        public J1939DM1(uint ou32_spn, byte ou8_fmi, byte mu8_occurence)
+        public J1939DM1(uint ou32_spn, byte ou8_fmi, byte ou8_occurence)
         {
-            mu32_spn = (uint)(ou32_spn & 0x7FFFF);
+            mu32_spn = ou32_spn & 0x7FFFF;
             mu8_fmi = (byte)(ou8_fmi & 0x1F);
-            this.mu8_occurence = (byte)(mu8_occurence & 0x7F);
+            mu8_occurence = (byte)(ou8_occurence & 0x7F);
         }
 
         public J1939DM1(J1939DM1 oc_copy)
@@ -139,7 +139,7 @@ namespace J1939
                     {
                         (byte)(mu32_spn & 0xFF),
                         (byte)((mu32_spn >> 8) & 0xFF),
-                        (byte)((byte)((mu32_spn >> 11) & 0xE0) | mu8_fmi),
+                        (byte)(((mu32_spn >> 11) & 0xE0) | mu8_fmi),
                         mu8_occurence
                     };
 
@@ -273,7 +273,7 @@ namespace J1939
                 // 01 counts as on.
                 if ((mu8_lamps & 0x80) == 0)
                 {
-                    return ((mu8_lamps & 0xC0) == 0x40 ? true : false);
+                    return ((mu8_lamps & 0xC0) == 0x40);
                 }
                 return null;
             }
@@ -285,7 +285,7 @@ namespace J1939
             {
                 if ((mu8_lamps & 0x20) == 0)
                 {
-                    return ((mu8_lamps & 0x30) == 0x10 ? true : false);
+                    return ((mu8_lamps & 0x30) == 0x10);
                 }
                 return null;
             }
@@ -297,7 +297,7 @@ namespace J1939
             {
                 if ((mu8_lamps & 0x08) == 0)
                 {
-                    return ((mu8_lamps & 0x0C) == 0x04 ? true : false);
+                    return ((mu8_lamps & 0x0C) == 0x04);
                 }
                 return null;
             }
@@ -309,7 +309,7 @@ namespace J1939
             {
                 if ((mu8_lamps & 0x02) == 0)
                 {
-                    return ((mu8_lamps & 0x03) == 0x01 ? true : false);
+                    return ((mu8_lamps & 0x03) == 0x01);
                 }
                 return null;
             }

@@ -26,11 +26,11 @@ namespace J1939
         private SortedDictionary<byte, J1939Name> mc_mapNodes = new SortedDictionary<byte, J1939Name>();
 		private SortedDictionary<J1939Msg, J1939Connection> mc_mapConnections = new SortedDictionary<J1939Msg, J1939Connection>(new J1939ConnectionCompare());
 		private List<J1939Msg> mc_listTxConnectionMsgs = new List<J1939Msg>();
-        public J1939Handler(byte ou8_us = 254, CANHandler oc_canHandler = null)
+        public J1939Handler(byte ou8_us = J1939Msg.AddrNull, CANHandler oc_canHandler = null)
         {
             // 255 is the broadcast address and cannot be our own, so it falls back to 254 (no
             // address).
-            mu8_us = (ou8_us == 255 ? (byte)254 : ou8_us);
+            mu8_us = (ou8_us == J1939Msg.AddrBcast ? J1939Msg.AddrNull : ou8_us);
 			if (oc_canHandler != null)
 			{
 				mc_canHandler = oc_canHandler;
@@ -71,7 +71,7 @@ namespace J1939
                 {
                     // With no own address (254) every destination is accepted. Otherwise only
                     // broadcast frames and frames sent to us pass.
-                    if ((mu8_us == 254) || (jMsg.Dest == 255) || (jMsg.Dest == mu8_us))
+                    if ((mu8_us == J1939Msg.AddrNull) || (jMsg.Dest == J1939Msg.AddrBcast) || (jMsg.Dest == mu8_us))
                     {
 						bool q_queueMsg = true;
 						if (jMsg.Page == 0)
@@ -79,7 +79,7 @@ namespace J1939
 							// A claim from source 254 comes from a node without an address, so it
 							// is not recorded. Accepted claims update the node table and are not
 							// queued.
-							if (jMsg.Pgn == PgnAddrClaim && jMsg.Src != 254)
+							if (jMsg.Pgn == PgnAddrClaim && jMsg.Src != J1939Msg.AddrNull)
 							{
 								mc_mapNodes[jMsg.Src] = new J1939Name(jMsg.Data);
 								q_queueMsg = false;
@@ -165,13 +165,13 @@ namespace J1939
 		/// </summary>
 		public bool SendMessage(J1939Msg oc_jMsg)
 		{
-			if (!mc_canHandler.IsGood || (oc_jMsg.Dest == 254))
+			if (!mc_canHandler.IsGood || (oc_jMsg.Dest == J1939Msg.AddrNull))
 			{
 				return false;
 			}
 			if (oc_jMsg.IsCANMsg)
 			{
-				if (mu8_us == 254)
+				if (mu8_us == J1939Msg.AddrNull)
 				{
 					return mc_canHandler.SendMessage(oc_jMsg.GetMessage());
 				}
@@ -180,7 +180,7 @@ namespace J1939
 					return mc_canHandler.SendMessage(new J1939Msg(oc_jMsg.Pgn, mu8_us, oc_jMsg.Dest, oc_jMsg.Data, oc_jMsg.Priority, oc_jMsg.Page).GetMessage());
 				}
 			}
-			else if ((mu8_us != 254) || (oc_jMsg.Dest == 255))
+			else if ((mu8_us != J1939Msg.AddrNull) || (oc_jMsg.Dest == J1939Msg.AddrBcast))
 			{
 				// Queued as the peer sees it (source and destination swapped), so the connection's
 				// key matches the peer's replies; J1939Tx swaps them back in every frame it sends.
@@ -190,17 +190,17 @@ namespace J1939
 			return false;
 		}
 
-        public bool AddrRequest(byte ou8_dest = 255)
+        public bool AddrRequest(byte ou8_dest = J1939Msg.AddrBcast)
         {
             return Request(PgnAddrClaim, ou8_dest);
         }
 
-        public bool Request(ushort ou16_pgn, byte ou8_dest = 255, byte ou8_page = 0)
+        public bool Request(ushort ou16_pgn, byte ou8_dest = J1939Msg.AddrBcast, byte ou8_page = J1939Msg.PageDefault)
         {
 			// The request payload is PGN low byte, PGN high byte, page. For example, 0xEE00 on
 			// page 0 gives 00 EE 00.
 			List<byte> data = new List<byte>(3) { (byte)(ou16_pgn & 0xFF), (byte)((ou16_pgn >> 8) & 0xFF), ou8_page };
-			J1939Msg jMsg = new J1939Msg(PgnRequest, mu8_us, ou8_dest, data, 6, 0);
+			J1939Msg jMsg = new J1939Msg(PgnRequest, mu8_us, ou8_dest, data, J1939Msg.PriDefault, J1939Msg.PageDefault);
 			return SendMessage(jMsg);
         }
 

@@ -13,7 +13,7 @@ namespace J1939
     {
         #region Constants
         /// <summary>
-        /// Broadcast address (default source/destinaton)
+        /// Broadcast address (default source/destination)
         /// </summary>
         public const byte AddrBcast = 0xFF;
 

@@ -116,7 +116,7 @@ namespace J1939
             }
             set
             {
-                mu32_IdNum = (uint)(value & 0x1FFFFF);
+                mu32_IdNum = value & 0x1FFFFF;
             }
         }
 
@@ -165,19 +165,19 @@ namespace J1939
                             {
                                 // ECUInst's setter keeps only the low 3 bits, and the function
                                 // instance is the next 5 bits.
-                                ECUInst = (byte)u8;
+                                ECUInst = u8;
                                 FunctionInst = (byte)(u8 >> 3);
                             }
                             break;
                         case(5):
                             {
-                                Function = (byte)u8;
+                                Function = u8;
                                 
                             }
                             break;
                         case(6):
                             {
-                                VehicleSys = (byte)u8;
+                                VehicleSys = u8;
                             
                             }
                             break;
@@ -186,7 +186,7 @@ namespace J1939
                                 // The VehicleSysInst setter keeps the low 4 bits. The industry
                                 // group takes bits 4-6, and bit 7 is the address-claiming flag,
                                 // which IndustryGroup's 3-bit mask keeps out.
-                                VehicleSysInst = (byte)u8;                            
+                                VehicleSysInst = u8;                            
                                 IndustryGroup = (byte)(u8 >> 4);
                                 AddressClaiming = (u8 & 0x80) != 0;
                             }
@@ -228,8 +228,8 @@ namespace J1939
         {
             List<byte> c_data = new List<byte>(8)
             { 
-                (byte)((uint)(IdNumber & 0xFF)),
-                (byte)((uint)((IdNumber >> 8) & 0xFF)),
+                (byte)(IdNumber & 0xFF),
+                (byte)((IdNumber >> 8) & 0xFF),
                 (byte)((((byte)(IdNumber >> 16) | MFGCode << 5)) & 0xFF),
                 (byte)(MFGCode >> 3),
                 (byte)(ECUInst | (FunctionInst << 3)),
