@@ -120,7 +120,7 @@ namespace J1939Configurator
                         DLL_Config.IsEnabled = false;
                         // Address 255 sends the request to all nodes, so every node on the bus
                         // answers and fills NodeList.
-                        mc_j1939Handler.AddrRequest(255);
+                        mc_j1939Handler.AddrRequest(J1939Msg.AddrBcast);
                     }
                     else
                     {
@@ -174,7 +174,7 @@ namespace J1939Configurator
             else if (sender == Discover)
             {
                 if (mc_j1939Handler != null)
-                    mc_j1939Handler.AddrRequest(255);
+                    mc_j1939Handler.AddrRequest(J1939Msg.AddrBcast);
             }
 
             //Read Button
@@ -410,25 +410,25 @@ namespace J1939Configurator
                 {
                     // The selector index is split the same way as in BridgeSelected: 0 to 1 are
                     // full bridges, and half bridges follow after subtracting 2.
-                    byte lochbridge = (byte)SELRIVAN_Operate_BridgeSelector.SelectedIndex;
+                    byte bridgeIndex = (byte)SELRIVAN_Operate_BridgeSelector.SelectedIndex;
                     double dutyCurrent = SELRIVAN_Operate_DutyCurrent.Value;
                     double slew = SELRIVAN_Operate_Slew.Value;
-                    if (lochbridge < 2)
+                    if (bridgeIndex < 2)
                     {
                         // The duty or current command is chosen from the device config
                         // (mc_SELRIVAN.Config), not from the unsaved local edits.
-                        if (mc_SELRIVAN.Config.FBridges[lochbridge].IsDuty)
-                            mc_SELRIVAN.SetFBDuty(mc_j1939Handler, lochbridge, dutyCurrent, slew);
+                        if (mc_SELRIVAN.Config.FBridges[bridgeIndex].IsDuty)
+                            mc_SELRIVAN.SetFBDuty(mc_j1939Handler, bridgeIndex, dutyCurrent, slew);
                         else
-                            mc_SELRIVAN.SetFBCurrent(mc_j1939Handler, lochbridge, dutyCurrent, slew);
+                            mc_SELRIVAN.SetFBCurrent(mc_j1939Handler, bridgeIndex, dutyCurrent, slew);
                     }
                     else
                     {
-                        lochbridge -= 2;
-                        if (mc_SELRIVAN.Config.HBridges[lochbridge].IsDuty)
-                            mc_SELRIVAN.SetHBDuty(mc_j1939Handler, lochbridge, dutyCurrent, slew);
+                        bridgeIndex -= 2;
+                        if (mc_SELRIVAN.Config.HBridges[bridgeIndex].IsDuty)
+                            mc_SELRIVAN.SetHBDuty(mc_j1939Handler, bridgeIndex, dutyCurrent, slew);
                         else
-                            mc_SELRIVAN.SetHBCurrent(mc_j1939Handler, lochbridge, dutyCurrent, slew);
+                            mc_SELRIVAN.SetHBCurrent(mc_j1939Handler, bridgeIndex, dutyCurrent, slew);
                     }
                 }
             }
@@ -546,7 +546,7 @@ namespace J1939Configurator
                         UpdateTextBox(T01_Mgmt, mc_localConfig.NetMgmt.ToString());
                         // The checkbox follows NetMgmt: any non-zero value counts as checked.
                         // Checking the box stores 1 and unchecking stores 0.
-                        UpdateCheckBox(Basic_AddrClaim, (mc_localConfig.NetMgmt == 0) ? false : true);
+                        UpdateCheckBox(Basic_AddrClaim, mc_localConfig.NetMgmt != 0);
                     }
                 //Own Address
                 else if (sender == T01_Node)
@@ -936,13 +936,13 @@ namespace J1939Configurator
                     {
                         string line = "0x" + nodeList[i].ToString("X").PadLeft(2, '0');
                         ulong name = 0;
-                        var Bytes = new byte[8];
+                        var bytes = new byte[8];
                         // The NAME bytes are reversed and then shifted in most significant first,
                         // so the first byte of Data ends up as the lowest byte. Example: Data 01
                         // 02 03 04 05 06 07 08 shows as 0x0807060504030201.
-                        mc_j1939Handler.GetName(nodeList[i]).Data().CopyTo(Bytes);
-                        Array.Reverse(Bytes);
-                        foreach (var b in Bytes)
+                        mc_j1939Handler.GetName(nodeList[i]).Data().CopyTo(bytes);
+                        Array.Reverse(bytes);
+                        foreach (var b in bytes)
                         {
                             name <<= 8;
                             name |= b;
@@ -1062,7 +1062,7 @@ namespace J1939Configurator
                 UpdateTextBox(T01_Id, mc_localConfig.Id.ToString(), enabled);
                 UpdateTextBox(T01_Index, mc_localConfig.Index.ToString(), enabled);
                 UpdateTextBox(T01_Mgmt, mc_localConfig.NetMgmt.ToString(), enabled);
-                UpdateCheckBox(Basic_AddrClaim, (mc_localConfig.NetMgmt == 0) ? false : true, enabled);
+                UpdateCheckBox(Basic_AddrClaim, mc_localConfig.NetMgmt != 0, enabled);
                 UpdateTextBox(T01_Node, mc_localConfig.NetNode.ToString(), enabled);
                 UpdateTextBox(T01_Range, mc_localConfig.NetAddrRange.ToString(), enabled);
                 UpdateTextBox(Basic_Range, T01_Range.Text, enabled);
@@ -1455,16 +1455,16 @@ namespace J1939Configurator
             bool _enabled_freq = enabled;
             bool _enabled_count = enabled;
             //Selections
-            bool item = enabled && ((byte)mc_SELRIVAN.Config.MFInputs[0].Type != (byte)MFI.MFITypes.MFITypeDeactivated);
+            bool item = enabled && (mc_SELRIVAN.Config.MFInputs[0].Type != MFI.MFITypes.MFITypeDeactivated);
             if (SELRIVAN_Status_MFI_MFI1.IsEnabled != item)
                 SELRIVAN_Status_MFI_MFI1.IsEnabled = item;
-            item = enabled && ((byte)mc_SELRIVAN.Config.MFInputs[1].Type != (byte)MFI.MFITypes.MFITypeDeactivated);
+            item = enabled && (mc_SELRIVAN.Config.MFInputs[1].Type != MFI.MFITypes.MFITypeDeactivated);
             if (SELRIVAN_Status_MFI_MFI2.IsEnabled != item)
                 SELRIVAN_Status_MFI_MFI2.IsEnabled = item;
-            item = enabled && ((byte)mc_SELRIVAN.Config.MFInputs[2].Type != (byte)MFI.MFITypes.MFITypeDeactivated);
+            item = enabled && (mc_SELRIVAN.Config.MFInputs[2].Type != MFI.MFITypes.MFITypeDeactivated);
             if (SELRIVAN_Status_MFI_MFI3.IsEnabled != item)
                 SELRIVAN_Status_MFI_MFI3.IsEnabled = item;
-            item = enabled && ((byte)mc_SELRIVAN.Config.MFInputs[3].Type != (byte)MFI.MFITypes.MFITypeDeactivated);
+            item = enabled && (mc_SELRIVAN.Config.MFInputs[3].Type != MFI.MFITypes.MFITypeDeactivated);
             if (SELRIVAN_Status_MFI_MFI4.IsEnabled != item)
                 SELRIVAN_Status_MFI_MFI4.IsEnabled = item;
             item = enabled && (mc_SELRIVAN.Config.SensorSupplyV != 0);
@@ -1493,7 +1493,7 @@ namespace J1939Configurator
                     // Usable entries are an MFI whose type is not 0, the three supply voltages,
                     // the sensor supply when its voltage is non-zero, and a digital output that is
                     // enabled in the config at index - 8.
-                    if ((index < 4) && ((byte)mc_SELRIVAN.Config.MFInputs[index].Type != 0)
+                    if ((index < 4) && (mc_SELRIVAN.Config.MFInputs[index].Type != MFI.MFITypes.MFITypeDeactivated)
                         || ((index < 7) && (index >= 4))
                         || ((index == 7) && (mc_SELRIVAN.Config.SensorSupplyV != 0))
                         || ((index > 7) && (mc_SELRIVAN.Config.Outputs[index - 8].Value)))
@@ -1507,12 +1507,12 @@ namespace J1939Configurator
                     case 1:
                     case 2:
                     case 3:
-                        MBCMFIOperatingStatus holdM = mc_SELRIVAN.MFIStatus;
-                        volts = (holdM.c_voltage.IsValueGood(index)) ? DoubleToString(holdM.c_voltage.Voltage(index), 3) : "";
-                        current = (holdM.c_current.IsValueGood(index)) ? DoubleToString(holdM.c_current.Current(index), 6) : "";
-                        dig = (holdM.c_digital.IsValueGood(index)) ? holdM.c_digital.Value[index].ToString() : "";
-                        freq = (holdM.c_frequency.IsValueGood(index)) ? holdM.c_frequency.Value[index].ToString() : "";
-                        count = (holdM.c_counter.IsValueGood(index)) ? holdM.c_counter.Value[index].ToString() : "";
+                        MBCMFIOperatingStatus mfiStatus = mc_SELRIVAN.MFIStatus;
+                        volts = (mfiStatus.c_voltage.IsValueGood(index)) ? DoubleToString(mfiStatus.c_voltage.Voltage(index), 3) : "";
+                        current = (mfiStatus.c_current.IsValueGood(index)) ? DoubleToString(mfiStatus.c_current.Current(index), 6) : "";
+                        dig = (mfiStatus.c_digital.IsValueGood(index)) ? mfiStatus.c_digital.Value[index].ToString() : "";
+                        freq = (mfiStatus.c_frequency.IsValueGood(index)) ? mfiStatus.c_frequency.Value[index].ToString() : "";
+                        count = (mfiStatus.c_counter.IsValueGood(index)) ? mfiStatus.c_counter.Value[index].ToString() : "";
                         // A reading box is first enabled when any of the four inputs uses a
                         // matching type. The switch below then narrows this to what the selected
                         // input can report.
@@ -1552,32 +1552,32 @@ namespace J1939Configurator
                         }
                         break;
                     case 4:
-                        SELRIVANOutputOperatingStatus holdO = mc_SELRIVAN.OutputStatus;
-                        volts = (holdO.c_powerVoltage.UB1IsGood) ? DoubleToString(holdO.c_powerVoltage.UB1Voltage, 2) : "";
-                        current = (holdO.c_powerCurrent.UB1IsGood) ? DoubleToString(holdO.c_powerCurrent.UB1Current, 3) : "";
+                        SELRIVANOutputOperatingStatus ub1Status = mc_SELRIVAN.OutputStatus;
+                        volts = (ub1Status.c_powerVoltage.UB1IsGood) ? DoubleToString(ub1Status.c_powerVoltage.UB1Voltage, 2) : "";
+                        current = (ub1Status.c_powerCurrent.UB1IsGood) ? DoubleToString(ub1Status.c_powerCurrent.UB1Current, 3) : "";
                         _enabled_dig = false;
                         _enabled_freq = false;
                         _enabled_count = false;
                         break;
                     case 5:
-                        SELRIVANOutputOperatingStatus holdO2 = mc_SELRIVAN.OutputStatus;
-                        volts = (holdO2.c_powerVoltage.UB2IsGood) ? DoubleToString(holdO2.c_powerVoltage.UB2Voltage, 2) : "";
-                        current = (holdO2.c_powerCurrent.UB2IsGood) ? DoubleToString(holdO2.c_powerCurrent.UB2Current, 3) : "";
+                        SELRIVANOutputOperatingStatus ub2Status = mc_SELRIVAN.OutputStatus;
+                        volts = (ub2Status.c_powerVoltage.UB2IsGood) ? DoubleToString(ub2Status.c_powerVoltage.UB2Voltage, 2) : "";
+                        current = (ub2Status.c_powerCurrent.UB2IsGood) ? DoubleToString(ub2Status.c_powerCurrent.UB2Current, 3) : "";
                         _enabled_dig = false;
                         _enabled_freq = false;
                         _enabled_count = false;
                         break;
                     case 6:
-                        SELRIVANPowerVoltage hold = mc_SELRIVAN.OutputStatus.c_powerVoltage;
-                        volts = (hold.UEIsGood) ? DoubleToString(hold.UEVoltage, 2) : "";
+                        SELRIVANPowerVoltage powerVoltage = mc_SELRIVAN.OutputStatus.c_powerVoltage;
+                        volts = (powerVoltage.UEIsGood) ? DoubleToString(powerVoltage.UEVoltage, 2) : "";
                         _enabled_current = false;
                         _enabled_dig = false;
                         _enabled_freq = false;
                         _enabled_count = false;
                         break;
                     case 7:
-                        SELRIVANSensorVoltage hold2 = mc_SELRIVAN.OutputStatus.c_sensorVoltage;
-                        volts = (hold2.SensorIsGood) ? DoubleToString(hold2.SensorVoltage, 2) : "";
+                        SELRIVANSensorVoltage sensorVoltage = mc_SELRIVAN.OutputStatus.c_sensorVoltage;
+                        volts = (sensorVoltage.SensorIsGood) ? DoubleToString(sensorVoltage.SensorVoltage, 2) : "";
                         _enabled_current = false;
                         _enabled_dig = false;
                         _enabled_freq = false;
@@ -1588,18 +1588,18 @@ namespace J1939Configurator
                         // D01 and D02 share index 0 to 1 in the output current and status arrays.
                         // D03 is read from its own status record at index 10.
                         index -= 8;
-                        SELRIVANOutputOperatingStatus hold8 = mc_SELRIVAN.OutputStatus;
+                        SELRIVANOutputOperatingStatus outputStatus = mc_SELRIVAN.OutputStatus;
                         _enabled_volts = false;
-                        current = (hold8.c_outputCurrent.IsValueGood(index)) ? DoubleToString(hold8.c_outputCurrent.Current(index), 3) : "";
-                        dig = (hold8.c_outputStatus.IsValueGood(index)) ? hold8.c_outputStatus.Value[index].ToString() : "";
+                        current = (outputStatus.c_outputCurrent.IsValueGood(index)) ? DoubleToString(outputStatus.c_outputCurrent.Current(index), 3) : "";
+                        dig = (outputStatus.c_outputStatus.IsValueGood(index)) ? outputStatus.c_outputStatus.Value[index].ToString() : "";
                         _enabled_freq = false;
                         _enabled_count = false;
                         break;
                     case 10:
-                        MBCD03Status hold10 = mc_SELRIVAN.OutputStatus.c_d03Status;
+                        MBCD03Status d03Status = mc_SELRIVAN.OutputStatus.c_d03Status;
                         _enabled_volts = false;
                         _enabled_current = false;
-                        dig = (hold10.D03IsGood) ? hold10.D03Status.ToString() : "";
+                        dig = (d03Status.D03IsGood) ? d03Status.D03Status.ToString() : "";
                         _enabled_freq = false;
                         _enabled_count = false;
                         break;
